@@ -71,7 +71,7 @@ class TrialState {
     checks.Add("Corrupt records do not start a new trial");
     Assert((string)AsMap(Check(store, 1800000000000L, "another-user"))["status"] == "invalid", "Machine binding");
     checks.Add("Records are bound to the original Windows identity");
-    return new { checks, all = false };
+    return new { checks, all = true };
   }
   static void Main(string[] args) {
     try {
