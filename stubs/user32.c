@@ -66,12 +66,6 @@ static void Copy(uint16_t *target, const char *text) {
   while ((*target++ = (unsigned char)*text++)) {}
 }
 
-/* A monitor handle is the display's number, from 1; 0 is none. */
-static int Number(void *handle, Display *displays) {
-  intptr_t number = (intptr_t)handle;
-  return number >= 1 && number <= Displays(displays) ? (int)number : 0;
-}
-
 int32_t GetDisplayConfigBufferSizes(uint32_t flags, uint32_t *paths, uint32_t *modes) {
   Display displays[Most];
   int count = Displays(displays);
@@ -93,15 +87,11 @@ int32_t QueryDisplayConfig(uint32_t flags, uint32_t *pathCount, DisplayPath *pat
     Display *display = &displays[index];
     Mode *source = &modes[2 * index], *target = source + 1;
     int turned = display->rotation == 2 || display->rotation == 4;
-    memset(&paths[index], 0, sizeof *paths);
-    memset(source, 0, 2 * sizeof *modes);
-    paths[index].source = (Source){Adapter, index, 2 * index, 0};
-    paths[index].target.adapter = Adapter;
-    paths[index].target.id = index;
-    paths[index].target.mode = 2 * index + 1;
-    paths[index].target.rotation = display->rotation;
-    paths[index].target.available = 1;
-    paths[index].flags = 1;
+    paths[index] = (DisplayPath){
+      .source = {Adapter, index, 2 * index, 0},
+      .target = {.adapter = Adapter, .id = index, .mode = 2 * index + 1,
+                 .rotation = display->rotation, .available = 1},
+      .flags = 1};
     *source = (Mode){.type = 1, .id = index, .adapter = Adapter, .width = display->width,
                      .height = display->height, .x = display->x, .y = display->y};
     *target = (Mode){.type = 2, .id = index, .adapter = Adapter,
@@ -150,15 +140,15 @@ void *MonitorFromPoint(Point point, uint32_t flags) {
 
 int32_t GetMonitorInfoW(void *handle, Monitor *monitor) {
   Display displays[Most];
-  int number = Number(handle, displays);
+  intptr_t number = (intptr_t)handle; /* a monitor handle is the display's number, from 1 */
   char text[32];
-  if (!number) return 0;
+  if (number < 1 || number > Displays(displays)) return 0;
   Display *display = &displays[number - 1];
   monitor->monitor = (Rect){display->x, display->y, display->x + (int32_t)display->width,
                             display->y + (int32_t)display->height};
   monitor->work = monitor->monitor;
   monitor->flags = number == 1;
-  snprintf(text, sizeof text, "\\\\.\\DISPLAY%d", number);
+  snprintf(text, sizeof text, "\\\\.\\DISPLAY%d", (int)number);
   Copy(monitor->device, text);
   return 1;
 }
