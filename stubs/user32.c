@@ -62,8 +62,13 @@ static int Displays(Display *displays) {
   return count;
 }
 
-static void Copy(uint16_t *target, const char *text) {
-  while ((*target++ = (unsigned char)*text++)) {}
+static const char DeviceName[] = "\\\\.\\DISPLAY%u", MonitorName[] = "Monitor %u";
+
+/* Writes the name of display number (from 1) into a UTF-16 field. */
+static void Name(uint16_t *target, const char *format, unsigned number) {
+  char text[32], *letter = text;
+  snprintf(text, sizeof text, format, number);
+  while ((*target++ = (unsigned char)*letter++)) {}
 }
 
 int32_t GetDisplayConfigBufferSizes(uint32_t flags, uint32_t *paths, uint32_t *modes) {
@@ -106,14 +111,11 @@ int32_t QueryDisplayConfig(uint32_t flags, uint32_t *pathCount, DisplayPath *pat
 /* Type 1 names a source (\\.\DISPLAYn), type 2 a target (Monitor n). */
 int32_t DisplayConfigGetDeviceInfo(Header *header) {
   Display displays[Most];
-  char text[32];
   if ((int)header->id >= Displays(displays)) return InvalidParameter;
   if (header->type == 1) {
-    snprintf(text, sizeof text, "\\\\.\\DISPLAY%u", header->id + 1);
-    Copy(((SourceName *)header)->name, text);
+    Name(((SourceName *)header)->name, DeviceName, header->id + 1);
   } else if (header->type == 2) {
-    snprintf(text, sizeof text, "Monitor %u", header->id + 1);
-    Copy(((TargetName *)header)->name, text);
+    Name(((TargetName *)header)->name, MonitorName, header->id + 1);
   } else {
     return InvalidParameter;
   }
@@ -141,15 +143,13 @@ void *MonitorFromPoint(Point point, uint32_t flags) {
 int32_t GetMonitorInfoW(void *handle, Monitor *monitor) {
   Display displays[Most];
   intptr_t number = (intptr_t)handle; /* a monitor handle is the display's number, from 1 */
-  char text[32];
   if (number < 1 || number > Displays(displays)) return 0;
   Display *display = &displays[number - 1];
   monitor->monitor = (Rect){display->x, display->y, display->x + (int32_t)display->width,
                             display->y + (int32_t)display->height};
   monitor->work = monitor->monitor;
   monitor->flags = number == 1;
-  snprintf(text, sizeof text, "\\\\.\\DISPLAY%d", (int)number);
-  Copy(monitor->device, text);
+  Name(monitor->device, DeviceName, number);
   return 1;
 }
 

@@ -61,7 +61,6 @@ fresh
 mkdir -p "$HOME/.mono/registry/CurrentUser/software/classes/.zentimer"
 printf '<values>\n<value name=""\ntype="string">Other.Project</value>\n</values>\n' \
   > "$HOME/.mono/registry/CurrentUser/software/classes/.zentimer/values.xml"
-touch "$app" "$icon"
 run ProjectFileAssociation enable "$app" "$icon"
 check "files: another program's association is a conflict" ok 0 '{"registered":true,"current":true,"conflict":true}'
 
