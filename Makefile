@@ -2,10 +2,10 @@ MCS = mcs -nologo -r:System.Web.Extensions -r:System.Security
 
 all: bin/DisplayProbe.exe bin/ProjectFileAssociation.exe bin/TrialState.exe bin/libuser32.so bin/libshell32.so
 
-bin/DisplayProbe.exe: 001_displays/src/platforms/windows/displays/DisplayProbe.cs
-bin/ProjectFileAssociation.exe: 002_part/src/ProjectFileAssociation.cs
+bin/DisplayProbe.exe: src/DisplayProbe.cs
+bin/ProjectFileAssociation.exe: src/ProjectFileAssociation.cs
 # The stand-in for the Windows account identity takes the place of Mono's (warning CS0436).
-bin/TrialState.exe: 003_native/src/main/native/TrialState.cs stubs/WindowsIdentity.cs
+bin/TrialState.exe: src/TrialState.cs stubs/WindowsIdentity.cs
 
 bin/%.exe:
 	@mkdir -p bin
