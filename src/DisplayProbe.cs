@@ -136,15 +136,15 @@ class DisplayProbe {
         TargetInfo(ref target);
         if (path.source.mode>=modes.Length) throw new Exception("Display mode unavailable");
         Mode mode = modes[path.source.mode];
-        uint pw = mode.width, ph = mode.height;
+        uint width = mode.width, height = mode.height;
         if (path.target.mode<modes.Length && modes[path.target.mode].type==2) {
-          pw = modes[path.target.mode].activeWidth;
-          ph = modes[path.target.mode].activeHeight;
+          width = modes[path.target.mode].activeWidth;
+          height = modes[path.target.mode].activeHeight;
           if (path.target.rotation==2 || path.target.rotation==4)
-            { uint swap=pw; pw=ph; ph=swap; }
+            { uint swap=width; width=height; height=swap; }
         }
-        items.Add(new {name=source.name,target=target.name,width=pw,
-          height=ph,x=mode.x,y=mode.y,modeWidth=mode.width,
+        items.Add(new {name=source.name,target=target.name,width,
+          height,x=mode.x,y=mode.y,modeWidth=mode.width,
           modeHeight=mode.height,
           id=path.source.adapter+":"+path.source.id});
       }
