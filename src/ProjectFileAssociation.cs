@@ -50,7 +50,7 @@ class ProjectFiles {
                 throw new Exception("Unknown project association command.");
             }
             command = Read(key + @"\shell\open\command", "");
-            string userProgId = Read(@"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\.zentimer\UserChoice", "ProgId");
+            string userProgId = Read(@"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\" + Extension + @"\UserChoice", "ProgId");
             string defaultProgId = Read(extensionKey, "");
             Console.Write(new JavaScriptSerializer().Serialize(new {
                 registered = command != "",
